@@ -16,6 +16,14 @@ namespace Plugin.App.Services
 		private readonly GeneralTerminalInfo _generalTerminalInfo;
 		private readonly IOperationService _operationService;
 
+		/// <summary>
+		/// The settings file lies in the given folder; the defaults come from the front's terminal.
+		/// </summary>
+		public PluginConfigurationService(string folder, IOperationService operationService, GeneralTerminalInfo generalTerminalInfo) : base(folder) {
+			_operationService = operationService;
+			_generalTerminalInfo = generalTerminalInfo;
+		}
+
 		protected override string ConfigFileName => "coupon_service_conf.json";
 
 		protected override PluginConfiguration GetDefaultConfig() {
