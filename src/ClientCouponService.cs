@@ -225,7 +225,7 @@ namespace Plugin.App.Services
             }
             catch (Exception e)
             {
-                _logger.Error(e, $"[{{method}}] Get coupon failed", nameof(GetCoupons));
+                _logger.Error(e, $"[{{method}}] Get coupon failed", nameof(GetCoupon));
                 throw;
             }
         }
