@@ -67,19 +67,7 @@ namespace Plugin.App.Services {
 		private void ChangeConfigurationPlugin(PluginConfiguration config) {
 			_pluginConfiguration = config;
 			try {
-				if(_consumer != null) {
-					_consumer.Registered -= ConsumerOnRegistered;
-					_consumer.Received -= ConsumerOnReceived;
-				}
-
-				if(_rabbitMqConnection != null)
-					_rabbitMqConnection.CallbackException -= CallbackException;
-
-				_channel?.Close();
-				// Closes the connection only while it is open, skipping one that is already shut.
-				if(_rabbitMqConnection?.IsOpen ?? false)
-					_rabbitMqConnection?.Close();
-
+				Stop();
 				ConnectToMq();
 			}
 			catch(Exception ex) {
@@ -174,17 +162,27 @@ namespace Plugin.App.Services {
 		/// Handlers are detached first so no delivery runs during teardown.
 		/// </summary>
 		public void Dispose() {
+			Stop();
+			_disposable?.Dispose();
+		}
+
+		/// <summary>
+		/// Ends what Start began: the consumer's handlers are detached, then the channel and an
+		/// open connection are closed.
+		/// </summary>
+		public void Stop() {
 			if(_consumer != null) {
 				_consumer.Registered -= ConsumerOnRegistered;
 				_consumer.Received -= ConsumerOnReceived;
 			}
 
-			_channel?.Close();
-			_rabbitMqConnection?.Close();
-			_disposable?.Dispose();
-		}
+			if(_rabbitMqConnection != null)
+				_rabbitMqConnection.CallbackException -= CallbackException;
 
-		public void Stop() {
+			_channel?.Close();
+			// Closes the connection only while it is open, skipping one that is already shut.
+			if(_rabbitMqConnection?.IsOpen ?? false)
+				_rabbitMqConnection?.Close();
 		}
 	}
 }
