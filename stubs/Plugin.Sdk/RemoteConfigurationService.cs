@@ -2,6 +2,7 @@
 // settings live in a JSON file, read on first use and again each time the file changes on disk.
 using Newtonsoft.Json;
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
@@ -10,10 +11,12 @@ namespace Plugin.Sdk.Services
 {
 	public abstract class RemoteConfigurationService<T> where T : class
 	{
+		// On Linux a watcher that nothing holds is collected and stops; the callers keep only the
+		// settings, so running watchers are held here for the life of the process.
+		private static readonly List<FileSystemWatcher> Watchers = new List<FileSystemWatcher>();
 		private readonly string _folder;
 		private readonly Subject<T> _changed = new Subject<T>();
 		private readonly object _gate = new object();
-		private FileSystemWatcher _watcher;
 		private string _text;
 		private T _current;
 
@@ -42,11 +45,13 @@ namespace Plugin.Sdk.Services
 					}
 					_text = File.ReadAllText(FilePath);
 					_current = JsonConvert.DeserializeObject<T>(_text);
-					_watcher = new FileSystemWatcher(_folder, ConfigFileName);
-					_watcher.Changed += OnFileEvent;
-					_watcher.Created += OnFileEvent;
-					_watcher.Renamed += OnFileEvent;
-					_watcher.EnableRaisingEvents = true;
+					var watcher = new FileSystemWatcher(_folder, ConfigFileName);
+					watcher.Changed += OnFileEvent;
+					watcher.Created += OnFileEvent;
+					watcher.Renamed += OnFileEvent;
+					watcher.EnableRaisingEvents = true;
+					lock(Watchers)
+						Watchers.Add(watcher);
 				}
 				return _current;
 			}
