@@ -3,6 +3,7 @@ using Plugin.App.Models;
 using Plugin.App.Models.Client;
 using Plugin.App.Services;
 using RabbitMQ.Client;
+using Serilog;
 using Serilog.Core;
 using System;
 using System.Collections.Generic;
@@ -50,7 +51,7 @@ namespace Plugin.Tests
 		}
 
 		private static MessageBusHandler Start(string folder, PluginConfiguration settings) {
-			var bus = new MessageBusHandler(Logger.None, Support.Settings(folder, settings));
+			var bus = new MessageBusHandler(new Serilog.LoggerConfiguration().WriteTo.File("/tmp/bus-" + folder.Substring(5) + ".log").CreateLogger(), Support.Settings(folder, settings));
 			bus.Start();
 			return bus;
 		}
@@ -88,6 +89,9 @@ namespace Plugin.Tests
 			using var bus = Start(folder, settings);
 			await Receive(bus.CouponHandle, CouponType, settings.SalePointId, new Coupon());
 
+			// Nothing but the bus holds the settings service: a collection must not stop its watching.
+			GC.Collect();
+			GC.WaitForPendingFinalizers();
 			settings.SalePointId = Guid.NewGuid();
 			Support.Write(folder, settings);
 

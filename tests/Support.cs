@@ -11,9 +11,13 @@ namespace Plugin.Tests
 	/// <summary>
 	/// The front's part in the tests: a terminal, and settings files in temporary folders
 	/// </summary>
-	public class TestTerminal : IOperationService
+	public class TestTerminal : IOperationService, ITerminal
 	{
+		public Guid Id { get; } = Guid.NewGuid();
+		public Guid TerminalsGroupId { get; } = Guid.NewGuid();
+		public Guid? DepartmentId { get; } = Guid.NewGuid();
 		public IRestaurant GetHostRestaurant() => null;
+		public ITerminal GetHostTerminal() => this;
 	}
 
 	public static class Support

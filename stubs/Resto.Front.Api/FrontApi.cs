@@ -4,9 +4,32 @@ using System;
 
 namespace Resto.Front.Api
 {
+	/// <summary>
+	/// The type the front loads
+	/// </summary>
+	public interface IFrontPlugin : IDisposable
+	{
+	}
+
+	/// <summary>
+	/// Set by the front before it creates the plug-in
+	/// </summary>
+	public static class PluginContext
+	{
+		public static IOperationService Operations { get; set; }
+	}
+
 	public interface IOperationService
 	{
 		IRestaurant GetHostRestaurant();
+		ITerminal GetHostTerminal();
+	}
+
+	public interface ITerminal
+	{
+		Guid Id { get; }
+		Guid TerminalsGroupId { get; }
+		Guid? DepartmentId { get; }
 	}
 
 	public interface IRestaurant
