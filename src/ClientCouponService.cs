@@ -115,8 +115,9 @@ namespace Plugin.App.Services
 
                     // Cache the token for 20 minutes less than the server's lifetime so it is
                     // renewed before it can expire mid-request; e.g. ExpiresIn 3600 gives 2400 s
-                    // in cache. An ExpiresIn of 1200 or less gives a zero or negative expiry.
-                    entity.AbsoluteExpirationRelativeToNow = response.Body.ExpiresIn.Seconds().Add(TimeSpan.FromMinutes(-20));
+                    // in cache. A lifetime of 40 minutes or less is cached for half of it instead,
+                    // e.g. ExpiresIn 1200 gives 600 s.
+                    entity.AbsoluteExpirationRelativeToNow = TimeSpan.FromSeconds(Math.Max(response.Body.ExpiresIn - 1200, response.Body.ExpiresIn / 2.0));
 
                     return response.Body.Token;
                 }

@@ -18,9 +18,9 @@ namespace Plugin.Tests
 		public CouponServerProcess() : this(FreeUrl()) {
 		}
 
-		internal CouponServerProcess(string url) {
+		internal CouponServerProcess(string url, string options = "") {
 			Url = url;
-			var start = new ProcessStartInfo("dotnet", $"CouponServer.dll --urls {url} --campaigns campaigns.json") { WorkingDirectory = AppContext.BaseDirectory };
+			var start = new ProcessStartInfo("dotnet", $"CouponServer.dll --urls {url} --campaigns campaigns.json {options}") { WorkingDirectory = AppContext.BaseDirectory };
 			start.Environment["Logging__LogLevel__Default"] = "Warning";
 			_process = Process.Start(start);
 			for(var tries = 0; ; tries++) {

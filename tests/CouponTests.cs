@@ -79,6 +79,13 @@ namespace Plugin.Tests
 		}
 
 		[Fact]
+		public async Task ATokenOfTwentyMinutesOrLessStillSignsIn() {
+			using var server = new CouponServerProcess(CouponServerProcess.FreeUrl(), "--expires-in 1200");
+			using var client = Client(Support.Settings(Support.NewFolder(), Support.Local(server.Url)));
+			Assert.Empty(await client.GetCoupons());
+		}
+
+		[Fact]
 		public async Task OnlyActiveCampaignsAreListed() {
 			using var client = Client(out _);
 			var campaign = Assert.Single(await client.GetMarketingCampaigns());

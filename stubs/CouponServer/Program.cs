@@ -28,7 +28,7 @@ app.MapPost("/api/v1/terminals/auth", (AuthRequest request) => {
 	var token = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
 	lock(tokens)
 		tokens.Add(token);
-	return new AuthResponse { Token = token, ExpiresIn = 3600 };
+	return new AuthResponse { Token = token, ExpiresIn = app.Configuration.GetValue("expires-in", 3600) };
 });
 
 app.MapPost("/api/v2/coupons", (CreateCouponRequest request) => {
