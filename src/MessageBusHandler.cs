@@ -7,6 +7,7 @@ using Plugin.Sdk.Extensions;
 using Plugin.Sdk.Services;
 using RabbitMQ.Client;
 using RabbitMQ.Client.Events;
+using RabbitMQ.Client.Exceptions;
 using ReactiveUI;
 using Serilog;
 using System.Reactive.Disposables;
@@ -40,6 +41,7 @@ namespace Plugin.App.Services {
 
 		private IConnection _rabbitMqConnection;
 		private IModel _channel;
+		private IDisposable _connecting;
 
 		private IConnectionFactory _connectionFactory;
 		private readonly string _exchangeName = "marketing.events";
@@ -52,12 +54,19 @@ namespace Plugin.App.Services {
 
 
 		/// <summary>
-		/// Connects on the task pool so the caller is not blocked by the network handshake.
+		/// Connects on the task pool so the caller is not blocked by the network handshake. A failure
+		/// is logged; a broker that can't be reached or refuses the login is tried again every 10
+		/// seconds until Stop.
 		/// </summary>
 		public void Start() {
-			Observable.StartAsync(async () => {
+			_connecting = Observable.FromAsync(async () => {
 				ConnectToMq();
-			}, RxApp.TaskpoolScheduler);
+			}, RxApp.TaskpoolScheduler)
+			.RetryWhen(errors => errors
+				.Do(ex => _logger.Error(ex, "[{service}.{method}] error: {message}", nameof(MessageBusHandler), nameof(Start), ex.Message))
+				.TakeWhile(ex => ex is BrokerUnreachableException)
+				.Delay(10.Seconds(), RxApp.TaskpoolScheduler))
+			.Subscribe();
 		}
 
 		/// <summary>
@@ -167,10 +176,11 @@ namespace Plugin.App.Services {
 		}
 
 		/// <summary>
-		/// Ends what Start began: the consumer's handlers are detached, then the channel and an
-		/// open connection are closed.
+		/// Ends what Start began: a pending connect is given up, the consumer's handlers are
+		/// detached, then the channel and an open connection are closed.
 		/// </summary>
 		public void Stop() {
+			_connecting?.Dispose();
 			if(_consumer != null) {
 				_consumer.Registered -= ConsumerOnRegistered;
 				_consumer.Received -= ConsumerOnReceived;

@@ -7,6 +7,7 @@ using Serilog;
 using Serilog.Core;
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Reactive.Linq;
 using System.Reactive.Threading.Tasks;
 using System.Text;
@@ -97,6 +98,20 @@ namespace Plugin.Tests
 
 			var id = Guid.NewGuid();
 			Assert.Equal(id, (await Receive(bus.CouponHandle, CouponType, settings.SalePointId, new Coupon { Id = id })).Id);
+		}
+
+		[Fact]
+		public async Task AStartRefusedByTheBrokerIsTriedAgain() {
+			var settings = Support.Local();
+			(settings.MessageBusLogin, settings.MessageBusPassword) = ("tester-" + settings.TerminalId, "secret");
+			using var bus = Start(Support.NewFolder(), settings);
+			Thread.Sleep(1000);
+			Process.Start("rabbitmqctl", $"-q add_user {settings.MessageBusLogin} secret").WaitForExit();
+			Process.Start("rabbitmqctl", $"-q set_permissions {settings.MessageBusLogin} .* .* .*").WaitForExit();
+
+			Assert.True(Publish(CouponType, settings.SalePointId, "{}", 300));
+			await Receive(bus.CouponHandle, CouponType, settings.SalePointId, new Coupon());
+			Process.Start("rabbitmqctl", $"-q delete_user {settings.MessageBusLogin}").WaitForExit();
 		}
 
 		[Fact]
