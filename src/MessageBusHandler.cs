@@ -36,7 +36,7 @@ namespace Plugin.App.Services {
 			ObservableExtensions.Subscribe(pluginConfiguration.Changed, ChangeConfigurationPlugin).DisposeWith(_disposable);
 		}
 		private readonly CompositeDisposable _disposable = new CompositeDisposable();
-		public IObservable<MessageEvent<Coupon>> CouponHandle => _сouponSubject.AsObservable();
+		public IObservable<MessageEvent<Coupon>> CouponHandle => _couponSubject.AsObservable();
 		public IObservable<MessageEvent<MarketingCampaign>> MarketingCampaignHandle => _marketingCampaignSubject.AsObservable();
 
 		private IConnection _rabbitMqConnection;
@@ -49,7 +49,7 @@ namespace Plugin.App.Services {
 		private readonly string _salePointRoutingKey = "route.id.{0}";
 		private readonly string _terminalGroupRoutingKey = "route.id.{0}";
 		private EventingBasicConsumer _consumer;
-		private readonly ISubject<MessageEvent<Coupon>> _сouponSubject = new Subject<MessageEvent<Coupon>>();
+		private readonly ISubject<MessageEvent<Coupon>> _couponSubject = new Subject<MessageEvent<Coupon>>();
 		private readonly ISubject<MessageEvent<MarketingCampaign>> _marketingCampaignSubject = new Subject<MessageEvent<MarketingCampaign>>();
 
 
@@ -150,7 +150,7 @@ namespace Plugin.App.Services {
 						_marketingCampaignSubject.OnNext(MessageEvent<MarketingCampaign>.Create(msg));
 						break;
 					case "SyncExternalCommandCouponV2":
-						_сouponSubject.OnNext(MessageEvent<Coupon>.Create(msg));
+						_couponSubject.OnNext(MessageEvent<Coupon>.Create(msg));
 						break;
 					default:
 						break;
