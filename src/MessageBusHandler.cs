@@ -14,7 +14,6 @@ using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using Newtonsoft.Json;
-using ObservableExtensions = System.ObservableExtensions;
 
 namespace Plugin.App.Services {
 	/// <summary>
@@ -33,7 +32,7 @@ namespace Plugin.App.Services {
 			_logger = logger;
 			// The _disposable field initializer runs before this body, so the subscription can be
 			// attached here. It is released in Dispose.
-			ObservableExtensions.Subscribe(pluginConfiguration.Changed, ChangeConfigurationPlugin).DisposeWith(_disposable);
+			pluginConfiguration.Changed.Subscribe(ChangeConfigurationPlugin).DisposeWith(_disposable);
 		}
 		private readonly CompositeDisposable _disposable = new CompositeDisposable();
 		public IObservable<MessageEvent<Coupon>> CouponHandle => _couponSubject.AsObservable();
