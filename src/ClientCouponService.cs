@@ -288,11 +288,11 @@ namespace Plugin.App.Services
         {
             try
             {
-                var request = new PaginationRequest<MarketingCampingFilters>()
+                var request = new PaginationRequest<MarketingCampaignFilters>()
                 {
                     Page = 1,
                     PerPage = 100,
-                    Filter = new MarketingCampingFilters()
+                    Filter = new MarketingCampaignFilters()
                     {
                         IsActive = true,
                         ShowDeleted = false

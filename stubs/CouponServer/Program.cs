@@ -70,7 +70,7 @@ app.MapPost("/api/v2/coupons/list/plugin", (PaginationRequest<CouponFilters> req
 		return Page(coupons.Values.Where(c => c.IsActive == request.Filter.IsActive && (request.Filter.Status?.Contains(c.Status) ?? true)), request);
 });
 
-app.MapPost("/api/v1/MarketingCampaigns/list", (PaginationRequest<MarketingCampingFilters> request) =>
+app.MapPost("/api/v1/MarketingCampaigns/list", (PaginationRequest<MarketingCampaignFilters> request) =>
 	Page(campaigns.Where(c => c.IsActive == request.Filter.IsActive), request));
 
 app.Run();

@@ -12,7 +12,7 @@ namespace Plugin.App.Models.Client
 		public bool IsActive { get; set; }
 	}
 
-	public class MarketingCampingFilters
+	public class MarketingCampaignFilters
 	{
 		public bool IsActive { get; set; }
 		public bool ShowDeleted { get; set; }
