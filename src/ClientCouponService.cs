@@ -95,7 +95,7 @@ namespace Plugin.App.Services
                         r.Method = HttpMethod.Post;
                         // The path is combined with HostName here even though BaseUrl is also set
                         // to it.
-                        r.Path = StringHelper.FormatePath(_configuration.HostName, AuthorizationPath);
+                        r.Path = StringHelper.FormatPath(_configuration.HostName, AuthorizationPath);
                         // A fresh Request-Id per call lets each request be told apart on the
                         // server.
                         r.Headers = new Dictionary<string, object>()
@@ -168,7 +168,7 @@ namespace Plugin.App.Services
                     r.Body = body;
                     r.ContentType = ContentType.Json;
                     r.Method = method;
-                    r.Path = StringHelper.FormatePath(_configuration.HostName, path);
+                    r.Path = StringHelper.FormatPath(_configuration.HostName, path);
                     r.Headers = new Dictionary<string, object>()
                     {
                         { "Authorization", "Bearer " + authToken },
@@ -209,7 +209,7 @@ namespace Plugin.App.Services
                     r.Method = HttpMethod.Get;
                     // The coupon number is inserted into the query string as given, with no
                     // encoding.
-                    r.Path = StringHelper.FormatePath(_configuration.HostName, $"{CouponPath}?Number={couponNumber}");
+                    r.Path = StringHelper.FormatPath(_configuration.HostName, $"{CouponPath}?Number={couponNumber}");
                     r.Headers = new Dictionary<string, object>()
                     {
                         { "Authorization", "Bearer " + authToken },
@@ -258,7 +258,7 @@ namespace Plugin.App.Services
                     r.Body = request;
                     r.ContentType = ContentType.Json;
                     r.Method = HttpMethod.Post;
-                    r.Path = StringHelper.FormatePath(_configuration.HostName, GetCouponPath);
+                    r.Path = StringHelper.FormatPath(_configuration.HostName, GetCouponPath);
                     r.Headers = new Dictionary<string, object>()
                     {
                         { "Authorization", "Bearer " + authToken },
@@ -306,7 +306,7 @@ namespace Plugin.App.Services
                     r.Body = request;
                     r.ContentType = ContentType.Json;
                     r.Method = HttpMethod.Post;
-                    r.Path = StringHelper.FormatePath(_configuration.HostName, GetMarketingCampaignsPath);
+                    r.Path = StringHelper.FormatPath(_configuration.HostName, GetMarketingCampaignsPath);
                     r.Headers = new Dictionary<string, object>()
                     {
                         { "Authorization", "Bearer " + authToken },

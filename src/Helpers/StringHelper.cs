@@ -5,7 +5,7 @@ namespace Plugin.App.Helpers
 		/// <summary>
 		/// Joins host and path with exactly one '/' between them
 		/// </summary>
-		public static string FormatePath(string host, string path) {
+		public static string FormatPath(string host, string path) {
 			return host.TrimEnd('/') + "/" + path.TrimStart('/');
 		}
 	}
